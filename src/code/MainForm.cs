@@ -40,7 +40,7 @@ namespace EspoDriverManager {
             header.Controls.Add(headerTitle);
 
             Label headerSubtitle = new Label();
-            headerSubtitle.Text = "v3.2.1  |  Supports ESPO 1 and ESPO 2  |  Windows 10/11";
+            headerSubtitle.Text = "v" + Tools.Version + "  |  Supports ESPO 1 and ESPO 2  |  Windows 10/11";
             headerSubtitle.Font = F(9);
             headerSubtitle.ForeColor = Color.FromArgb(189, 195, 199);
             headerSubtitle.Location = new Point(22, 52);
@@ -265,7 +265,7 @@ namespace EspoDriverManager {
                 try {
                     Directory.CreateDirectory(spot);
                     string file = Path.Combine(spot, "ESPO-Setup-" + stamp + ".log");
-                    File.AppendAllText(file, "ESPO Printer Setup v3.2.1  " +
+                    File.AppendAllText(file, "ESPO Printer Setup v" + Tools.Version + "  " +
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " +
                         Tools.WindowsVersion() + (Environment.Is64BitOperatingSystem ? "  64-bit\r\n" : "  32-bit\r\n"));
                     logPath = file;

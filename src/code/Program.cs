@@ -23,7 +23,7 @@ namespace EspoDriverManager {
             try {
                 System.IO.Directory.CreateDirectory(outDir);
                 System.Text.StringBuilder report = new System.Text.StringBuilder();
-                report.AppendLine("ESPO Printer Setup v3.2.1 self-test (read-only)");
+                report.AppendLine("ESPO Printer Setup v" + Tools.Version + " self-test (read-only)");
                 report.AppendLine("Admin: " + Tools.IsAdmin() + "   64-bit process: " + Environment.Is64BitProcess);
                 report.AppendLine("pnputil: " + Tools.SystemTool("pnputil.exe"));
 

@@ -224,7 +224,7 @@ namespace EspoDriverManager
         {
             List<string> hits = new List<string>();
             using (RegistryKey printers = Registry.LocalMachine.OpenSubKey(
-                @"SYSTEM\CurrentControlSet\Control\Print\Printers"))
+                PrintKey + @"\Printers"))
             {
                 if (printers == null) return hits;
                 foreach (string q in printers.GetSubKeyNames())
@@ -245,7 +245,7 @@ namespace EspoDriverManager
         public static bool DriverInstalled(ModelConfig model)
         {
             using (RegistryKey envs = Registry.LocalMachine.OpenSubKey(
-                @"SYSTEM\CurrentControlSet\Control\Print\Environments"))
+                PrintKey + @"\Environments"))
             {
                 if (envs == null) return false;
                 foreach (string arch in envs.GetSubKeyNames())
