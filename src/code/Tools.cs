@@ -50,7 +50,7 @@ namespace EspoDriverManager
             PrinterName = "ESPO-II Printer", IsEspo2 = true
         };
 
-        // ----- 0. 윈도우 버전 -----
+        // ----- 윈도우 버전 -----
         public static string WindowsVersion()
         {
             try
@@ -126,7 +126,7 @@ namespace EspoDriverManager
             }
         }
 
-        // ----- 1. Device 특정 -----
+        // ----- Device 특정 -----
         // 모델에 속한 장치 중 'USB Printing Support'(USBPRINT) 래퍼인 USB 장치는 제외한다.
         public static List<string> FindModelDevices(ModelConfig model, string enumDevices)
         {
@@ -166,7 +166,7 @@ namespace EspoDriverManager
             return result;
         }
 
-        // ----- 2. Driver Package 특정 -----
+        // ----- Driver Package 특정 -----
         public static List<string> FindDriverPackages(ModelConfig model, string enumDrivers)
         {
             List<string> result = new List<string>();
@@ -181,7 +181,7 @@ namespace EspoDriverManager
             return result;
         }
 
-        // ----- 3. 레지스트리 큐/드라이버 탐색 -----
+        // ----- 레지스트리 큐/드라이버 탐색 -----
         private static bool Has(string text, string token)
         {
             return text.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0;
@@ -288,7 +288,7 @@ namespace EspoDriverManager
             return left;
         }
 
-        // ----- 4. 잔여 스풀 작업 청소 -----
+        // ----- 잔여 스풀 작업 청소 -----
         // 스풀 폴더의 .SHD에 UTF-16으로 기록된 큐 이름으로 대상 작업을 판별하여
         // .SHD/.SPL 파일을 직접 삭제한다.
         private static bool ContainsBytes(byte[] data, byte[] pattern)
@@ -349,7 +349,7 @@ namespace EspoDriverManager
             return Run("net.exe", "start spooler").Output;
         }
 
-        // ----- 5. 내장 드라이버 리소스 -----
+        // ----- 내장 드라이버 리소스 -----
         public static List<string> DriverResources(ModelConfig model)
         {
             List<string> result = new List<string>();
@@ -371,7 +371,7 @@ namespace EspoDriverManager
             return false;
         }
 
-        // ----- 6. 드라이버 리소스 추출 -----
+        // ----- 드라이버 리소스 추출 -----
         public static string ExtractDriver(ModelConfig model)
         {
             //  내장 드라이버 파일을 %ProgramData% 아래에 펼쳐 두고 INF 경로를 반환한다.
