@@ -78,13 +78,13 @@ namespace EspoDriverManager {
             installGroup.Size = new Size(580, 130);
             Controls.Add(installGroup);
 
-            Label instructions1 = new Label();
-            instructions1.Text = "DO NOT connect the printer USB cable until the install succeeds.\r\nClick Install, wait for success, then plug in USB and power on.";
-            instructions1.Font = F(9);
-            instructions1.ForeColor = Color.FromArgb(211, 84, 0);
-            instructions1.Location = new Point(15, 28);
-            instructions1.Size = new Size(550, 38);
-            installGroup.Controls.Add(instructions1);
+            Label installInstructions = new Label();
+            installInstructions.Text = "DO NOT connect the printer USB cable until the install succeeds.\r\nClick Install, wait for success, then plug in USB and power on.";
+            installInstructions.Font = F(9);
+            installInstructions.ForeColor = Color.FromArgb(211, 84, 0);
+            installInstructions.Location = new Point(15, 28);
+            installInstructions.Size = new Size(550, 38);
+            installGroup.Controls.Add(installInstructions);
 
             installButton = ActionButton("Install Driver", F(11, FontStyle.Bold), new Point(15, 72),
                 new Size(550, 44), Color.FromArgb(39, 174, 96));
@@ -99,13 +99,13 @@ namespace EspoDriverManager {
             uninstallGroup.Size = new Size(580, 130);
             Controls.Add(uninstallGroup);
 
-            Label instructions2 = new Label();
-            instructions2.Text = "UNPLUG the printer USB cable before uninstalling.\r\nYou MUST restart your computer after uninstall before reinstalling.";
-            instructions2.Font = F(9);
-            instructions2.ForeColor = Color.FromArgb(192, 57, 43);
-            instructions2.Location = new Point(15, 28);
-            instructions2.Size = new Size(550, 38);
-            uninstallGroup.Controls.Add(instructions2);
+            Label uninstallInstructions = new Label();
+            uninstallInstructions.Text = "UNPLUG the printer USB cable before uninstalling.\r\nYou MUST restart your computer after uninstall before reinstalling.";
+            uninstallInstructions.Font = F(9);
+            uninstallInstructions.ForeColor = Color.FromArgb(192, 57, 43);
+            uninstallInstructions.Location = new Point(15, 28);
+            uninstallInstructions.Size = new Size(550, 38);
+            uninstallGroup.Controls.Add(uninstallInstructions);
 
             uninstallButton = ActionButton("Uninstall / Recovery", F(11, FontStyle.Bold), new Point(15, 72),
                 new Size(550, 44), Color.FromArgb(231, 76, 60));
@@ -447,23 +447,23 @@ namespace EspoDriverManager {
 
                 // A package still in use after the first delete gets a spooler restart
                 // and a second delete.
-                List<string> packages2 = Tools.FindDriverPackages(model, Tools.Run("pnputil.exe", "/enum-drivers").Output);
-                if (packages2.Count > 0) {
+                List<string> packagesLeft = Tools.FindDriverPackages(model, Tools.Run("pnputil.exe", "/enum-drivers").Output);
+                if (packagesLeft.Count > 0) {
                     AddStatus("A driver package is still in use. Restarting the Print Spooler and trying again...");
                     AddStatus(Tools.StopSpooler());
                     AddStatus(Tools.StartSpooler());
-                    foreach (string pkg in packages2) {
+                    foreach (string pkg in packagesLeft) {
                         AddStatus("Removing " + pkg + " again...");
                         AddStatus(Tools.Run("pnputil.exe", "/delete-driver " + pkg + " /uninstall /force").Output);
                     }
-                    packages2 = Tools.FindDriverPackages(model, Tools.Run("pnputil.exe", "/enum-drivers").Output);
-                    foreach (string pkg in packages2) {
+                    packagesLeft = Tools.FindDriverPackages(model, Tools.Run("pnputil.exe", "/enum-drivers").Output);
+                    foreach (string pkg in packagesLeft) {
                         AddStatus("WARNING: Windows did not remove driver package " + pkg + ".");
                     }
                 }
-                if (packages.Count > 0 && packages2.Count == 0) { AddStatus("Driver package removed."); }
+                if (packages.Count > 0 && packagesLeft.Count == 0) { AddStatus("Driver package removed."); }
 
-                if (stuck.Count > 0 || driverLeft || packages2.Count > 0) {
+                if (stuck.Count > 0 || driverLeft || packagesLeft.Count > 0) {
                     AddStatus("----------------------------------------");
                     AddStatus(model.Name + " removal is NOT complete.");
                     AddStatus("NEXT STEPS:");
@@ -475,7 +475,7 @@ namespace EspoDriverManager {
                         "Windows did not remove everything for the " + model.Name + ".\n\n" +
                         (stuck.Count > 0 ? "A printer queue is still installed.\n" : "") +
                         (driverLeft ? "The printer driver is still installed.\n" : "") +
-                        (packages2.Count > 0 ? "The driver package is still in the Windows driver store.\n" : "") +
+                        (packagesLeft.Count > 0 ? "The driver package is still in the Windows driver store.\n" : "") +
                         "\n1. Keep the printer USB cable unplugged\n2. Restart your computer\n3. Run Uninstall / Recovery again\n\nIf this message repeats, contact Melvavan Glass USA support." +
                         (logPath != null ? "\n\nA log of this run was saved to:\n" + logPath : ""),
                         "Removal Not Complete", MessageBoxButtons.OK, MessageBoxIcon.Warning);
