@@ -13,8 +13,8 @@ namespace EspoDriverManager {
         private Panel welcomePanel;
         private string logPath;
 
-        private static Font F(float size, FontStyle style) { return new Font("Segoe UI", size, style); }
-        private static Font F(float size) { return new Font("Segoe UI", size); }
+        private static Font UiFont(float size, FontStyle style) { return new Font("Segoe UI", size, style); }
+        private static Font UiFont(float size) { return new Font("Segoe UI", size); }
 
         public MainForm() {
             Text = "ESPO Driver Manager";
@@ -33,7 +33,7 @@ namespace EspoDriverManager {
 
             Label headerTitle = new Label();
             headerTitle.Text = "ESPO Driver Manager";
-            headerTitle.Font = F(18, FontStyle.Bold);
+            headerTitle.Font = UiFont(18, FontStyle.Bold);
             headerTitle.ForeColor = Color.White;
             headerTitle.Location = new Point(20, 15);
             headerTitle.AutoSize = true;
@@ -41,7 +41,7 @@ namespace EspoDriverManager {
 
             Label headerSubtitle = new Label();
             headerSubtitle.Text = "v" + Tools.Version + "  |  Supports ESPO 1 and ESPO 2  |  Windows 10/11";
-            headerSubtitle.Font = F(9);
+            headerSubtitle.Font = UiFont(9);
             headerSubtitle.ForeColor = Color.FromArgb(189, 195, 199);
             headerSubtitle.Location = new Point(22, 52);
             headerSubtitle.AutoSize = true;
@@ -50,21 +50,21 @@ namespace EspoDriverManager {
             // Model Selection Group
             GroupBox modelGroup = new GroupBox();
             modelGroup.Text = "Select Printer Model";
-            modelGroup.Font = F(11, FontStyle.Bold);
+            modelGroup.Font = UiFont(11, FontStyle.Bold);
             modelGroup.Location = new Point(20, 95);
             modelGroup.Size = new Size(580, 70);
             Controls.Add(modelGroup);
 
             radioEspo1 = new RadioButton();
             radioEspo1.Text = "ESPO 1";
-            radioEspo1.Font = F(11);
+            radioEspo1.Font = UiFont(11);
             radioEspo1.Location = new Point(25, 30);
             radioEspo1.Size = new Size(120, 28);
             modelGroup.Controls.Add(radioEspo1);
 
             radioEspo2 = new RadioButton();
             radioEspo2.Text = "ESPO 2";
-            radioEspo2.Font = F(11);
+            radioEspo2.Font = UiFont(11);
             radioEspo2.Location = new Point(175, 30);
             radioEspo2.Size = new Size(120, 28);
             radioEspo2.Checked = true;
@@ -73,20 +73,20 @@ namespace EspoDriverManager {
             // Install Group
             GroupBox installGroup = new GroupBox();
             installGroup.Text = "Install Printer Driver";
-            installGroup.Font = F(11, FontStyle.Bold);
+            installGroup.Font = UiFont(11, FontStyle.Bold);
             installGroup.Location = new Point(20, 175);
             installGroup.Size = new Size(580, 130);
             Controls.Add(installGroup);
 
             Label installInstructions = new Label();
             installInstructions.Text = "DO NOT connect the printer USB cable until the install succeeds.\r\nClick Install, wait for success, then plug in USB and power on.";
-            installInstructions.Font = F(9);
+            installInstructions.Font = UiFont(9);
             installInstructions.ForeColor = Color.FromArgb(211, 84, 0);
             installInstructions.Location = new Point(15, 28);
             installInstructions.Size = new Size(550, 38);
             installGroup.Controls.Add(installInstructions);
 
-            installButton = ActionButton("Install Driver", F(11, FontStyle.Bold), new Point(15, 72),
+            installButton = ActionButton("Install Driver", UiFont(11, FontStyle.Bold), new Point(15, 72),
                 new Size(550, 44), Color.FromArgb(39, 174, 96));
             installButton.Click += delegate { DoInstall(); };
             installGroup.Controls.Add(installButton);
@@ -94,20 +94,20 @@ namespace EspoDriverManager {
             // Uninstall Group
             GroupBox uninstallGroup = new GroupBox();
             uninstallGroup.Text = "Uninstall / Recovery";
-            uninstallGroup.Font = F(11, FontStyle.Bold);
+            uninstallGroup.Font = UiFont(11, FontStyle.Bold);
             uninstallGroup.Location = new Point(20, 320);
             uninstallGroup.Size = new Size(580, 130);
             Controls.Add(uninstallGroup);
 
             Label uninstallInstructions = new Label();
             uninstallInstructions.Text = "UNPLUG the printer USB cable before uninstalling.\r\nYou MUST restart your computer after uninstall before reinstalling.";
-            uninstallInstructions.Font = F(9);
+            uninstallInstructions.Font = UiFont(9);
             uninstallInstructions.ForeColor = Color.FromArgb(192, 57, 43);
             uninstallInstructions.Location = new Point(15, 28);
             uninstallInstructions.Size = new Size(550, 38);
             uninstallGroup.Controls.Add(uninstallInstructions);
 
-            uninstallButton = ActionButton("Uninstall / Recovery", F(11, FontStyle.Bold), new Point(15, 72),
+            uninstallButton = ActionButton("Uninstall / Recovery", UiFont(11, FontStyle.Bold), new Point(15, 72),
                 new Size(550, 44), Color.FromArgb(231, 76, 60));
             uninstallButton.Click += delegate { DoUninstall(); };
             uninstallGroup.Controls.Add(uninstallButton);
@@ -115,7 +115,7 @@ namespace EspoDriverManager {
             // Status Group
             GroupBox statusGroup = new GroupBox();
             statusGroup.Text = "Status Log";
-            statusGroup.Font = F(10);
+            statusGroup.Font = UiFont(10);
             statusGroup.Location = new Point(20, 465);
             statusGroup.Size = new Size(580, 125);
             Controls.Add(statusGroup);
@@ -170,7 +170,7 @@ namespace EspoDriverManager {
 
             Label title = new Label();
             title.Text = "Install Your ESPO 2 Printer";
-            title.Font = F(16, FontStyle.Bold);
+            title.Font = UiFont(16, FontStyle.Bold);
             title.ForeColor = Color.FromArgb(44, 62, 80);
             title.Location = new Point(30, 25);
             title.AutoSize = true;
@@ -178,13 +178,13 @@ namespace EspoDriverManager {
 
             Label steps = new Label();
             steps.Text = "1.  Make sure the printer USB cable is UNPLUGGED.\r\n\r\n2.  Click the green button below.\r\n\r\n3.  When it says \"success,\" plug in the USB cable and\r\n     turn the printer on.";
-            steps.Font = F(12);
+            steps.Font = UiFont(12);
             steps.ForeColor = Color.FromArgb(44, 62, 80);
             steps.Location = new Point(35, 80);
             steps.Size = new Size(575, 170);
             welcomePanel.Controls.Add(steps);
 
-            Button welcomeInstall = ActionButton("INSTALL ESPO 2 DRIVER", F(14, FontStyle.Bold),
+            Button welcomeInstall = ActionButton("INSTALL ESPO 2 DRIVER", UiFont(14, FontStyle.Bold),
                 new Point(35, 250), new Size(575, 70), Color.FromArgb(39, 174, 96));
             welcomeInstall.Click += delegate {
                 HideWelcome();
@@ -200,13 +200,13 @@ namespace EspoDriverManager {
 
             Label helpText = new Label();
             helpText.Text = "Printer not working, or a past install didn't finish?";
-            helpText.Font = F(10);
+            helpText.Font = UiFont(10);
             helpText.ForeColor = Color.FromArgb(90, 90, 90);
             helpText.Location = new Point(35, 345);
             helpText.AutoSize = true;
             welcomePanel.Controls.Add(helpText);
 
-            Button welcomeUninstall = ActionButton("UNINSTALL / RECOVERY", F(12, FontStyle.Bold),
+            Button welcomeUninstall = ActionButton("UNINSTALL / RECOVERY", UiFont(12, FontStyle.Bold),
                 new Point(35, 375), new Size(575, 50), Color.FromArgb(231, 76, 60));
             welcomeUninstall.Click += delegate {
                 HideWelcome();
@@ -216,7 +216,7 @@ namespace EspoDriverManager {
 
             LinkLabel advanced = new LinkLabel();
             advanced.Text = "Advanced (ESPO 1) >";
-            advanced.Font = F(9);
+            advanced.Font = UiFont(9);
             advanced.Location = new Point(450, 445);
             advanced.Size = new Size(160, 22);
             advanced.LinkClicked += delegate { HideWelcome(); };
